@@ -213,7 +213,7 @@ namespace LanmeLio.BtBattery
             if (!d.Level.HasValue)
             {
                 d.Level = readings.Min();
-                d.Source = anyLive ? LevelSource.Gatt : LevelSource.Cached;
+                d.Source = anyLive ? LevelSource.Gatt : LevelSource.GattCached;
             }
             // Every reading goes into Parts whenever there are two or more, even when the level
             // came from the property read.

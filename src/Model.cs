@@ -2,12 +2,6 @@ using System;
 using System.Collections.Generic;
 
 namespace LanmeLio.BtBattery {
-    // What the device is, mostly to pick the right icon and to say something useful when there is no level
-    internal enum DeviceKind { Headphones, Mouse, Keyboard, Controller, Remote, Speaker, Other }
-
-    // Where a level came from, for the card and the explanation box
-    internal enum LevelSource { None, Gatt, Zephyr, HandsFree, TuiPm, Demo }
-
     /// <summary>
     /// One paired device as read from Windows, keyed by Key rather than by its Bluetooth address.
     /// </summary>

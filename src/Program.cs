@@ -45,7 +45,11 @@ namespace LanmeLio.BtBattery
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 Application.ThreadException += (s, e) => Kit.KitProgram.LogError(e.Exception);
-                Application.Run(new Agent(o));
+                // The agent stays hidden. Shown before the loop rather than handed to it as its main
+                // form, because Mono's loop stops firing timers for a main form that is never shown.
+                Agent agent = new Agent(o);
+                agent.Show();
+                Application.Run(new ApplicationContext());
                 return 0;
             }
             finally

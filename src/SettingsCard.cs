@@ -20,7 +20,7 @@ namespace LanmeLio.BtBattery
         readonly ToggleSwitch startOn;
         readonly FlatButton testButton;
         readonly FlatButton btButton;
-        // The rows top to bottom; PaintContent draws Labels[i] beside Rows[i].
+        // The rows top to bottom; PaintContent draws Labels[i] beside rows[i].
         readonly Control[] rows;
         static readonly string[] Labels =
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -10,23 +11,34 @@ namespace LanmeLio.BtBattery
     /// <summary>An agent started from a command line, as Program.Main starts it, on its own UI thread.</summary>
     internal sealed class Running : IDisposable
     {
-        private readonly Thread thread;
+        /// <summary>
+        /// One UI thread runs every agent in turn: Mono's X11 driver posts a loop's quit message to the
+        /// thread that first used it, so a second UI thread's loop would never end.
+        /// </summary>
+        private static readonly BlockingCollection<Action> jobs = new BlockingCollection<Action>();
         private readonly SemaphoreSlim updates = new SemaphoreSlim(0);
         private readonly ManualResetEventSlim ended = new ManualResetEventSlim();
+
+        static Running()
+        {
+            var ui = new Thread(delegate () { foreach (Action job in jobs.GetConsumingEnumerable()) job(); });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
+            ui.Start();
+        }
 
         public Running(params string[] args)
         {
             Options = Options.Parse(args);
-            thread = new Thread(delegate ()
+            jobs.Add(delegate
             {
                 Agent = new Agent(Options);
                 Agent.Updated += delegate { updates.Release(); };
-                Application.Run(Agent);
+                Agent.Show();
+                Application.Run(new ApplicationContext());
                 ended.Set();
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.IsBackground = true;
-            thread.Start();
+            Assert.True(SpinWait.SpinUntil(() => Agent != null && Agent.IsHandleCreated, 20000), "the agent did not start");
         }
 
         public Options Options { get; private set; }

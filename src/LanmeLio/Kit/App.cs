@@ -222,6 +222,7 @@ namespace LanmeLio.Kit
                 if (Word("true")) return true;
                 if (Word("false")) return false;
                 if (Word("null")) return null;
+                if (c != '-' && (c < '0' || c > '9')) throw Fail("Unexpected character");
                 int start = i;
                 if (i < s.Length && s[i] == '-') i++;
                 if (i < s.Length && s[i] == '0') i++;

@@ -39,7 +39,11 @@ namespace LanmeLio.BtBattery
 
         public static void Click(Control c) { Call(c, "OnClick", EventArgs.Empty); }
 
-        public static void Key(Control c, Keys key) { Call(c, "OnKeyDown", new KeyEventArgs(key)); }
+        public static void Key(Control c, Keys key)
+        {
+            Call(c, "OnKeyDown", new KeyEventArgs(key));
+            Call(c, "OnKeyUp", new KeyEventArgs(key));
+        }
 
         public static object Field(object o, string name)
         {

@@ -373,12 +373,8 @@ namespace LanmeLio.BtBattery
 
         public static void OpenBluetoothSettings()
         {
-            try
-            {
-                using (Process.Start(new ProcessStartInfo("ms-settings:bluetooth") { UseShellExecute = true })) { }
-            }
-            catch (Win32Exception e) { Kit.KitProgram.LogError(e); }
-            catch (InvalidOperationException e) { Kit.KitProgram.LogError(e); }
+            // When nothing can open it, the user is told the address.
+            Kit.Links.Open(null, "ms-settings:bluetooth");
         }
 
         public void TogglePin(string key)

@@ -108,7 +108,7 @@ namespace LanmeLio.BtBattery
             d.Level = 45;
             store.Record(d, now);
             string today = Path.Combine(dir, now.ToString("yyyy-MM-dd") + ".csv");
-            Assert.Equal(1, Array.FindAll(File.ReadAllLines(today), l => l.StartsWith("time,")).Length);
+            Assert.Single(Array.FindAll(File.ReadAllLines(today), l => l.StartsWith("time,")));
             File.AppendAllText(today, "not,a,valid,row\r\n2026-01-01T00:00:00,k,140,1\r\n");
             Assert.Equal(45, new HistoryStore(dir).Last("k").Level);
 

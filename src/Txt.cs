@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using LanmeLio.Kit;
 
 namespace LanmeLio.BtBattery
 {
@@ -9,11 +10,7 @@ namespace LanmeLio.BtBattery
         // Cuts to at most max characters, the last being an ellipsis.
         public static string ShortName(string name, int max)
         {
-            if (name == null || name.Length <= max) return name;
-            int cut = max - 1;
-            // Never splits a surrogate pair.
-            if (cut > 0 && char.IsHighSurrogate(name[cut - 1])) cut--;
-            return name.Substring(0, cut).TrimEnd() + "\u2026";
+            return Fmt.Short(name, max);
         }
 
         public static string Clock(DateTime time)

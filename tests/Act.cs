@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -11,6 +12,14 @@ namespace LanmeLio.BtBattery
     /// <summary>What a user does in the window: finds a control, clicks it, presses a key.</summary>
     internal static class Act
     {
+        /// <summary>A fresh folder for a test's files.</summary>
+        public static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "btb-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
         public static IEnumerable<Control> All(Control root)
         {
             foreach (Control c in root.Controls)

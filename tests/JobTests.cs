@@ -16,11 +16,14 @@ namespace LanmeLio.BtBattery
     /// <summary>One test for each job of the program, run the way the program joins its parts.</summary>
     public class JobTests
     {
-        private static string Temp(string name)
+        private static string Temp(string name) { return Path.Combine(Act.TempDir(), name); }
+
+        /// <summary>An agent on the simulated stack, writing nothing and showing no balloons, after its first scan.</summary>
+        private static Running Simulated()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "btb-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return Path.Combine(dir, name);
+            var r = new Running("--simstack", "--readonly", "--test", "--quiet");
+            r.WaitUpdate();
+            return r;
         }
 
         private static DeviceCard Card(MainWindow w, string name)
@@ -70,9 +73,8 @@ namespace LanmeLio.BtBattery
         [Fact]
         public void TheWindowShowsEveryCardAndTheSubtitle()
         {
-            using (var r = new Running("--simstack", "--readonly", "--test", "--quiet"))
+            using (Running r = Simulated())
             {
-                r.WaitUpdate();
                 r.On(delegate
                 {
                     MainWindow w = Act.Window();
@@ -89,9 +91,8 @@ namespace LanmeLio.BtBattery
         [Fact]
         public void TheAlertEditorKeepsCriticalAtOrBelowLowAndResets()
         {
-            using (var r = new Running("--simstack", "--readonly", "--test", "--quiet"))
+            using (Running r = Simulated())
             {
-                r.WaitUpdate();
                 r.On(delegate
                 {
                     DeviceCard card = Card(Act.Window(), "Sim Mouse");
@@ -110,9 +111,8 @@ namespace LanmeLio.BtBattery
         [Fact]
         public void ThePinButtonPinsAndUnpinsTheTrayDevice()
         {
-            using (var r = new Running("--simstack", "--readonly", "--test", "--quiet"))
+            using (Running r = Simulated())
             {
-                r.WaitUpdate();
                 r.On(delegate
                 {
                     DeviceCard card = Card(Act.Window(), "Sim Headphones");
@@ -145,7 +145,7 @@ namespace LanmeLio.BtBattery
         [Fact]
         public void ExportWritesTheKeptHistoryAsCsv()
         {
-            string dir = Path.GetDirectoryName(Temp("x"));
+            string dir = Act.TempDir();
             var store = new HistoryStore(dir);
             DateTime now = DateTime.Now;
             var mouse = new BtDevice { Key = "k1", Name = "Mouse", Level = 40, Connected = true, Present = true };
@@ -174,9 +174,8 @@ namespace LanmeLio.BtBattery
         [Fact]
         public void RefreshRunsAFullScanNow()
         {
-            using (var r = new Running("--simstack", "--readonly", "--test", "--quiet"))
+            using (Running r = Simulated())
             {
-                r.WaitUpdate();
                 DateTime first = r.On(() => r.Agent.Live.Scan.Time);
                 r.On(delegate { Act.Click(Act.Button(Act.Window(), "Refresh")); });
                 r.WaitUpdate(5);
@@ -291,9 +290,8 @@ namespace LanmeLio.BtBattery
         [Fact]
         public void ClosingTheWindowKeepsWatchingOnlyWithSomethingToWatch()
         {
-            using (var r = new Running("--simstack", "--readonly", "--test", "--quiet"))
+            using (Running r = Simulated())
             {
-                r.WaitUpdate();
                 r.On(delegate { Act.Window().Close(); });
                 Assert.False(r.WaitEnd(2));
                 Assert.True(r.On(() => r.Agent.Live.Settings.CloseExplained));
@@ -318,7 +316,7 @@ namespace LanmeLio.BtBattery
         [Fact]
         public void TheTrayArtSheetHasEveryLookAtEverySize()
         {
-            string dir = Path.GetDirectoryName(Temp("x"));
+            string dir = Act.TempDir();
             TrayArt.Sample(dir);
             using (var sheet = new Bitmap(Path.Combine(dir, "tray-art.png")))
                 Assert.Equal(new Size(7 * 200 + 8, 5 * 200 + 8 + 48), sheet.Size);
@@ -341,9 +339,8 @@ namespace LanmeLio.BtBattery
         [Fact]
         public void ADeviceChangeRescansAfterItSettles()
         {
-            using (var r = new Running("--simstack", "--readonly", "--test", "--quiet"))
+            using (Running r = Simulated())
             {
-                r.WaitUpdate();
                 DateTime first = r.On(() => r.Agent.Live.Scan.Time);
                 r.On(delegate
                 {

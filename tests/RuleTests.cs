@@ -10,17 +10,10 @@ namespace LanmeLio.BtBattery
     /// <summary>The rules the jobs rest on that the --selftest doesn't already check.</summary>
     public class RuleTests
     {
-        private static string TempDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "btb-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         [Fact]
         public void ADamagedSettingsFileGivesDefaults()
         {
-            string path = Path.Combine(TempDir(), "settings.json");
+            string path = Path.Combine(Act.TempDir(), "settings.json");
             foreach (string damaged in new[] { "{\"warn\": 30,", "[1, 2", "{\"warn\": tru}", "\u0000garbage" })
             {
                 File.WriteAllText(path, damaged);
@@ -100,7 +93,7 @@ namespace LanmeLio.BtBattery
         [Fact]
         public void HistoryDayFilesAreReadBackAndPrunedAfterThirtyDays()
         {
-            string dir = TempDir();
+            string dir = Act.TempDir();
             DateTime now = DateTime.Now;
             var store = new HistoryStore(dir);
             var d = new BtDevice { Key = "k", Level = 50, Connected = true, Present = true };

@@ -42,7 +42,6 @@ namespace LanmeLio.Kit
 
         public static string SiteUrl(string path)
         {
-            if (string.IsNullOrEmpty(path)) return Site + "/";
             return Site + (path.StartsWith("/", StringComparison.Ordinal) ? path : "/" + path);
         }
     }
@@ -126,7 +125,7 @@ namespace LanmeLio.Kit
             if (v == null) sb.Append("null");
             else if (v is string) Quote(sb, (string)v);
             else if (v is bool) sb.Append((bool)v ? "true" : "false");
-            else if (v is int || v is long || v is double) sb.Append(((IFormattable)v).ToString(null, CultureInfo.InvariantCulture));
+            else if (v is int) sb.Append(((int)v).ToString(CultureInfo.InvariantCulture));
             else if (obj != null)
             {
                 sb.Append('{');
@@ -157,7 +156,7 @@ namespace LanmeLio.Kit
                     case '\r': sb.Append("\\r"); break;
                     case '\t': sb.Append("\\t"); break;
                     default:
-                        if (c < 0x20 || c == '\u2028' || c == '\u2029') sb.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
+                        if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture));
                         else sb.Append(c);
                         break;
                 }
@@ -169,7 +168,7 @@ namespace LanmeLio.Kit
         {
             if (text == null) throw new FormatException("No JSON text.");
             var p = new Parser { s = text };
-            object v = p.Value(0);
+            object v = p.Value();
             p.Space();
             if (p.i < text.Length) throw p.Fail("Unexpected text after the value");
             return v;
@@ -181,13 +180,12 @@ namespace LanmeLio.Kit
             public int i;
 
             public FormatException Fail(string what) { return new FormatException(what + " at character " + i.ToString(CultureInfo.InvariantCulture) + "."); }
-            public void Space() { while (i < s.Length && (s[i] == ' ' || s[i] == '\t' || s[i] == '\n' || s[i] == '\r' || s[i] == '\uFEFF')) i++; }
+            public void Space() { while (i < s.Length && (s[i] == ' ' || s[i] == '\t' || s[i] == '\n' || s[i] == '\r')) i++; }
             char Peek() { Space(); if (i >= s.Length) throw Fail("Unexpected end"); return s[i]; }
             void Expect(char c) { if (Peek() != c) throw Fail("Expected '" + c + "'"); i++; }
 
-            public object Value(int depth)
+            public object Value()
             {
-                if (depth > 64) throw Fail("Too deeply nested");
                 char c = Peek();
                 if (c == '{')
                 {
@@ -199,7 +197,7 @@ namespace LanmeLio.Kit
                         if (Peek() != '"') throw Fail("Expected a key");
                         string k = Str();
                         Expect(':');
-                        d[k] = Value(depth + 1);
+                        d[k] = Value();
                         if (Peek() == ',') { i++; continue; }
                         Expect('}');
                         return d;
@@ -212,7 +210,7 @@ namespace LanmeLio.Kit
                     if (Peek() == ']') { i++; return l; }
                     while (true)
                     {
-                        l.Add(Value(depth + 1));
+                        l.Add(Value());
                         if (Peek() == ',') { i++; continue; }
                         Expect(']');
                         return l;
@@ -303,10 +301,7 @@ namespace LanmeLio.Kit
         public static double? Num(object o, string key)
         {
             object v = Get(o, key);
-            if (v is double) return (double)v;
-            if (v is int || v is long || v is decimal || v is float || v is short || v is byte)
-                return Convert.ToDouble(v, CultureInfo.InvariantCulture);
-            return null;
+            return v is double ? (double)v : (double?)null;
         }
     }
 }

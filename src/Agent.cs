@@ -373,8 +373,12 @@ namespace LanmeLio.BtBattery
 
         public static void OpenBluetoothSettings()
         {
-            // When nothing can open it, the user is told the address.
-            Kit.Links.Open(null, "ms-settings:bluetooth");
+            try
+            {
+                using (Process.Start(new ProcessStartInfo("ms-settings:bluetooth") { UseShellExecute = true })) { }
+            }
+            catch (Win32Exception e) { Kit.KitProgram.LogError(e); }
+            catch (InvalidOperationException e) { Kit.KitProgram.LogError(e); }
         }
 
         public void TogglePin(string key)

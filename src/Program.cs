@@ -121,7 +121,8 @@ namespace LanmeLio.BtBattery
 
     internal static class Paths
     {
-        private static string Dir
+        /// <summary>The app's data folder: settings, history and errors.log.</summary>
+        public static string Dir
         {
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LanmeLio", "BluetoothBattery"); }
         }

@@ -17,7 +17,7 @@ namespace LanmeLio.Kit
         {
             try
             {
-                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LanmeLio", "BluetoothBattery");
+                string dir = LanmeLio.BtBattery.Paths.Dir;
                 string entry = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " " + AppInfo.Banner + Environment.NewLine
                     + (ex == null ? "(no exception)" : ex.GetType().FullName + ": " + ex.Message
                        + (string.IsNullOrEmpty(ex.StackTrace) ? string.Empty : Environment.NewLine + ex.StackTrace))

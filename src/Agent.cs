@@ -41,6 +41,8 @@ namespace LanmeLio.BtBattery
         private readonly Timer changeTimer = new Timer();    // coalesces PnP arrival bursts
 
         private TrayIcon tray;
+        // Made once: a font set on a menu item is not released when the item is disposed.
+        private Font menuBold;
         private ToolStripMenuItem pauseItem;
         private MainWindow window;
         private ScanResult scan;
@@ -314,7 +316,7 @@ namespace LanmeLio.BtBattery
             foreach (ToolStripItem it in stale) it.Dispose();
 
             ToolStripMenuItem open = new ToolStripMenuItem("Open Bluetooth Battery Level");
-            open.Font = new Font(tray.Menu.Font, FontStyle.Bold);
+            open.Font = menuBold ?? (menuBold = new Font(tray.Menu.Font, FontStyle.Bold));
             open.Click += delegate { OpenWindow(false); };
             items.Add(open);
             items.Add(new ToolStripSeparator());
@@ -463,7 +465,7 @@ namespace LanmeLio.BtBattery
 
             switch (m.Msg)
             {
-                case NativeMethods.WM_QUERYENDSESSION:
+                case NativeMethods.WM_ENDSESSION:
                     if (m.WParam != IntPtr.Zero) Safe(ExitApp);
                     break;
 

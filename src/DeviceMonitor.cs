@@ -184,7 +184,7 @@ namespace LanmeLio.BtBattery
                     state.LastUncached = now;
                     string unc;
                     level = GattRead(path, true, 8000, out unc);
-                    if (level.HasValue) anyLive = true; else note = unc;
+                    if (level.HasValue) { anyLive = true; state.LastLive = now; } else note = unc;
                 }
 
                 if (!level.HasValue)
@@ -195,10 +195,10 @@ namespace LanmeLio.BtBattery
                     // cached one.
                     if (!level.HasValue && note == null) note = err;
                     // A cached value on a connected device that equals the last one read shortly
-                    // after an uncached read counts as live.
+                    // after a successful uncached read counts as live.
                     if (level.HasValue && d.IsConnected
                         && state.LastValue.HasValue && state.LastValue.Value == level.Value
-                        && (now - state.LastUncached).TotalMinutes < 6)
+                        && (now - state.LastLive).TotalMinutes < 6)
                         anyLive = true;
                 }
                 if (level.HasValue) { state.LastValue = level; readings.Add(level.Value); }

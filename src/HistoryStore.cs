@@ -157,7 +157,7 @@ internal sealed class HistoryStore {
     catch (UnauthorizedAccessException e) { KitProgram.LogError(e); }
     // Files are read oldest day first, but this sort still orders rows that were appended out of
     // time order.
-    return all.OrderBy(s => s.Time).ToList();
+    return (all.Count > 0 ? all : recent).OrderBy(s => s.Time).ToList();
   }
 
   public static string ToCsv(IEnumerable<Sample> samples, Func<string, string> nameOf, Func<string, string> kindOf) {

@@ -153,6 +153,8 @@ namespace LanmeLio.BtBattery {
         private void ToggleDemo() {
             if (demo) {
                 demo = false;
+                // Dropped so that nothing, Export included, uses the sample data until the first scan.
+                data = null;
                 // Cleared so Render falls back to the first live device with a history.
                 selectedKey = null;
 		startupAsked = false;

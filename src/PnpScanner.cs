@@ -201,6 +201,10 @@ namespace LanmeLio.BtBattery
         /// MinValue until the first uncached read.
         /// </summary>
         public DateTime LastUncached { get; set; }
+        /// <summary>
+        /// MinValue until the first uncached read that returns a level.
+        /// </summary>
+        public DateTime LastLive { get; set; }
         public int? LastValue { get; set; }
         public string Note { get; set; }
     }

@@ -534,25 +534,25 @@ namespace LanmeLio.BtBattery
             devices = r.Devices;
             laptop = NativeMethods.ReadLaptopBattery();
 
-            bool restored = false;
+            bool changed = false;
             foreach (BtDevice d in devices)
             {
                 DeviceSettings ds = settings.For(d.Key);
                 // Names and kinds are kept in settings and written only when they change.
-                if (ds.Name != d.Name || ds.Kind != d.Kind) { ds.Name = d.Name; ds.Kind = d.Kind; restored = true; }
+                if (ds.Name != d.Name || ds.Kind != d.Kind) { ds.Name = d.Name; ds.Kind = d.Kind; changed = true; }
                 if (d.IsConnected && (!ds.LastSeen.HasValue || (now - ds.LastSeen.Value).TotalMinutes >= 10))
                 {
                     ds.LastSeen = now;   // once every ten minutes at most, not once a minute
-                    restored = true;
+                    changed = true;
                 }
                 history.Record(d, now);
             }
 
             bool persistAlert;
             List<Alert> alerts = engine.Evaluate(devices, now, out persistAlert);
-            if (persistAlert) restored = true;
+            if (persistAlert) changed = true;
             // All changes from this pass are saved in one write.
-            if (restored) SaveSettings();
+            if (changed) SaveSettings();
 
             Deliver(alerts);
 

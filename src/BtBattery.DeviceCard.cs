@@ -255,22 +255,22 @@ namespace LanmeLio.BtBattery
 
         Geo Compute(int width)
         {
-            var g = new Geo();
+            var geo = new Geo();
             int w = Math.Max(T.S(120), width - Pad * 2);
-            g.HeaderH = Math.Max(T.S(40), NameHeight + T.S(5) + Ui.ChipHeight(T));
-            g.GaugeY = Pad + g.HeaderH + T.S(14);
-            g.Ring = T.S(104);
-            g.TextX = Pad + g.Ring + T.S(18);
-            g.TextW = Math.Max(T.S(80), width - Pad - g.TextX);
-            g.TextH = TextBlockHeight(g.TextW);
+            geo.HeaderH = Math.Max(T.S(40), NameHeight + T.S(5) + Ui.ChipHeight(T));
+            geo.GaugeY = Pad + geo.HeaderH + T.S(14);
+            geo.Ring = T.S(104);
+            geo.TextX = Pad + geo.Ring + T.S(18);
+            geo.TextW = Math.Max(T.S(80), width - Pad - geo.TextX);
+            geo.TextH = TextBlockHeight(geo.TextW);
             // Whichever is taller of the ring and the words beside it.
-            int y = g.GaugeY + Math.Max(g.Ring, g.TextH);
-            g.SparkY = y + T.S(14);
-            g.SparkH = spark.Count > 0 ? T.S(34) : 0;
+            int y = geo.GaugeY + Math.Max(geo.Ring, geo.TextH);
+            geo.SparkY = y + T.S(14);
+            geo.SparkH = spark.Count > 0 ? T.S(34) : 0;
             // The 10 px gap under the sparkline is only added when a sparkline is drawn.
-            g.ButtonsY = g.SparkY + g.SparkH + (g.SparkH > 0 ? T.S(10) : 0);
+            geo.ButtonsY = geo.SparkY + geo.SparkH + (geo.SparkH > 0 ? T.S(10) : 0);
             bool anyButton = showHistory || showAlerts || showSpare;
-            y = g.ButtonsY + (anyButton ? historyButton.Height : 0);
+            y = geo.ButtonsY + (anyButton ? historyButton.Height : 0);
             if (showSpare)
             {
                 // Repeats the button row's x positions so the spare button lines up after history
@@ -280,17 +280,17 @@ namespace LanmeLio.BtBattery
                 // The spare button stays on the button row if it fits inside the right padding.
                 // Otherwise it wraps to its own line at Pad, and the card grows by its height plus
                 // 8.
-                if (x0 + spareButton.Width <= width - Pad) { g.SpareX = x0; g.SpareY = g.ButtonsY; }
-                else { g.SpareX = Pad; g.SpareY = y + T.S(8); y = g.SpareY + spareButton.Height; }
+                if (x0 + spareButton.Width <= width - Pad) { geo.SpareX = x0; geo.SpareY = geo.ButtonsY; }
+                else { geo.SpareX = Pad; geo.SpareY = y + T.S(8); y = geo.SpareY + spareButton.Height; }
             }
-            g.RowH = T.S(40);
-            g.EditorY = y + T.S(10);
+            geo.RowH = T.S(40);
+            geo.EditorY = y + T.S(10);
             // Adds the editor's height: 8 + four rows + the reset button + 4. At scale 1 with 40
             // px rows and a 24 px button that is 8 + 160 + 24 + 4 = 196.
-            if (expanded) y = g.EditorY + T.S(8) + g.RowH * 4 + resetButton.Height + T.S(4);
-            g.Bottom = y + Pad - T.S(4);
-            if (w < 0) g.Bottom = 0;
-            return g;
+            if (expanded) y = geo.EditorY + T.S(8) + geo.RowH * 4 + resetButton.Height + T.S(4);
+            geo.Bottom = y + Pad - T.S(4);
+            if (w < 0) geo.Bottom = 0;
+            return geo;
         }
 
         // The little column beside the gauge: where it stands, and what the estimate says.
@@ -343,28 +343,28 @@ namespace LanmeLio.BtBattery
             }
             // MeasureHeight, LayoutChildren and PaintContent all go through Compute, so the
             // measured height, the control positions and the drawing agree.
-            Geo b = Compute(Width);
+            Geo geo = Compute(Width);
             // Pinned to the top-right corner, shifted 6 scaled px outward at right and top.
             pinButton.Location = new Point(Width - Pad - pinButton.Width + T.S(6), Pad - T.S(6));
             int x = Pad - T.S(6);
             if (showHistory)
             {
-                historyButton.Location = new Point(x, b.ButtonsY);
+                historyButton.Location = new Point(x, geo.ButtonsY);
                 x += historyButton.Width + T.S(6);
             }
-            alertsButton.Location = new Point(x, b.ButtonsY);
-            if (showSpare) spareButton.Location = new Point(b.SpareX, b.SpareY);
+            alertsButton.Location = new Point(x, geo.ButtonsY);
+            if (showSpare) spareButton.Location = new Point(geo.SpareX, geo.SpareY);
             if (!expanded) return;
 
-            int y = b.EditorY + T.S(8);
+            int y = geo.EditorY + T.S(8);
             // The order must match the label order in PaintContent, or each label sits beside the
             // wrong control.
             foreach (Control row in new Control[] { alertsOn, warn, crit, fullOn })
             {
                 // Centres each control in its row. With a 40 px row and a 24 px control the offset
                 // is 8.
-                row.Location = new Point(Width - Pad - row.Width, y + (b.RowH - row.Height) / 2);
-                y += b.RowH;
+                row.Location = new Point(Width - Pad - row.Width, y + (geo.RowH - row.Height) / 2);
+                y += geo.RowH;
             }
             resetButton.Location = new Point(Pad - T.S(6), y);
         }
@@ -372,7 +372,7 @@ namespace LanmeLio.BtBattery
         protected override void PaintContent(Graphics g)
         {
             if (dev == null) return;
-            Geo b = Compute(Width);
+            Geo geo = Compute(Width);
             int warnAt = settings!.WarnFor(dev.Key), critAt = settings.CriticalFor(dev.Key);
             var tone = Look.ToneOf(dev.Level, warnAt, critAt);
             // Stale means a level is known but isn't live.
@@ -408,27 +408,27 @@ namespace LanmeLio.BtBattery
             Ui.TextFit(g, detail, T.Small, Palette.Muted, x + after + T.S(8), sub + T.S(3), Width - Pad - (x + after + T.S(8)));
 
             // Gauge + the little column beside it.
-            var ring = new RectangleF(Pad, b.GaugeY, b.Ring, b.Ring);
+            var ring = new RectangleF(Pad, geo.GaugeY, geo.Ring, geo.Ring);
             Look.Gauge(g, T, ring, dev.Level, tone, stale, stale ? "last known" : null);
             // Centres the text column against the ring when it is shorter. When it is taller,
             // Max(0) starts it at the ring's top.
-            int ty = b.GaugeY + Math.Max(0, (b.Ring - b.TextH) / 2);
+            int ty = geo.GaugeY + Math.Max(0, (geo.Ring - geo.TextH) / 2);
             bool first = true;
             foreach (var line in TextLines())
             {
-                int h = Ui.WrappedHeight(line.Key, line.Value, b.TextW);
+                int h = Ui.WrappedHeight(line.Key, line.Value, geo.TextW);
                 var col = first
                     ? (dev.Level.HasValue && tone == Tone.Bad && !stale ? Palette.Ink(Tone.Bad) : Palette.Text)
                     : Palette.Muted;
-                Ui.Wrapped(g, line.Key, line.Value, col, new Rectangle(b.TextX, ty, b.TextW, h));
+                Ui.Wrapped(g, line.Key, line.Value, col, new Rectangle(geo.TextX, ty, geo.TextW, h));
                 ty += h + T.S(4);
                 first = false;
             }
 
             // Sparkline: the last seven days, with the low-battery level drawn across it.
-            if (b.SparkH > 0)
+            if (geo.SparkH > 0)
             {
-                var area = new Rectangle(Pad, b.SparkY, Width - Pad * 2, b.SparkH);
+                var area = new Rectangle(Pad, geo.SparkY, Width - Pad * 2, geo.SparkH);
                 var colour = Palette.Of(tone == Tone.Neutral ? Tone.Info : tone);
                 // A stale sparkline is blended 35% toward white.
                 if (stale) colour = Palette.Blend(colour, Color.White, 0.35);
@@ -439,17 +439,17 @@ namespace LanmeLio.BtBattery
             // The inline editor's labels; the switches and steppers sit at the right of each row.
             if (expanded)
             {
-                int y = b.EditorY;
+                int y = geo.EditorY;
                 using (var pen = new Pen(Palette.Track, 1f)) g.DrawLine(pen, Pad, y, Width - Pad, y);
                 y += T.S(8);
                 foreach (string label in new[] { "Alerts for this device", "Low battery alert at", "Critical alert at", "Fully charged alert" })
                 {
-                    var fb = Ui.Measure(label, T.Body);
+                    var labelSize = Ui.Measure(label, T.Body);
                     // The labels dim while alerts are off, matching the disabled controls, except
                     // the first row, which still works.
                     Ui.TextFit(g, label, T.Body, alertsOn.On || label == "Alerts for this device" ? Palette.Text : Palette.Faint,
-                        Pad, y + (b.RowH - fb.Height) / 2, Width - Pad * 2 - T.S(130));
-                    y += b.RowH;
+                        Pad, y + (geo.RowH - labelSize.Height) / 2, Width - Pad * 2 - T.S(130));
+                    y += geo.RowH;
                 }
             }
         }

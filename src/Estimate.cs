@@ -13,8 +13,8 @@ internal sealed class Estimate {
   public string Detail { get; set; }
 
   public static Estimate For(IList<Sample> samples, int? levelNow, bool live, DateTime now) {
-    var of = new Estimate();
-    if (levelNow == null) { of.Headline = "No battery level"; return of; }
+    var result = new Estimate();
+    if (levelNow == null) { result.Headline = "No battery level"; return result; }
     var list = samples.OrderBy(x => x.Time).ToList();
     // Adds the live level as a sample at now when it differs from the newest logged one, so the
     // estimate reflects the current reading.
@@ -27,10 +27,10 @@ internal sealed class Estimate {
     // more, shows "Up 6%".
     if (live && atReference != null && levelNow.Value >= atReference.Level + 5
         && list.Count > 0 && list[list.Count - 1].Level >= atReference.Level + 5) {
-      of.Charging = true;
-      of.Headline = levelNow.Value >= 100 ? "Fully charged" : "Charging";
-      of.Detail = "Up " + (levelNow.Value - atReference.Level) + "% since " + Txt.Clock(atReference.Time);
-      return of;
+      result.Charging = true;
+      result.Headline = levelNow.Value >= 100 ? "Fully charged" : "Charging";
+      result.Detail = "Up " + (levelNow.Value - atReference.Level) + "% since " + Txt.Clock(atReference.Time);
+      return result;
     }
     int start = list.Count - 1;
     for (int i = list.Count - 2; i >= 0; i--) {
@@ -40,9 +40,9 @@ internal sealed class Estimate {
       start = i;
     }
     if (list.Count < 2 || start >= list.Count - 1) {
-      of.Headline = "Time left: after more use";
-      of.Detail = "The estimate appears once the level has dropped a few times.";
-      return of;
+      result.Headline = "Time left: after more use";
+      result.Detail = "The estimate appears once the level has dropped a few times.";
+      return result;
     }
     var first = list[start];
     DateTime lastMove = list[list.Count - 1].Time;
@@ -51,22 +51,22 @@ internal sealed class Estimate {
     for (int i = list.Count - 1; i >= start && list[i].Level == levelNow.Value; i--) lastMove = list[i].Time;
     double drop = first.Level - levelNow.Value, hours = (lastMove - first.Time).TotalHours;
     if (drop < 5 || hours < 2) {
-      of.Headline = "Time left: after more use";
-      of.Detail = drop <= 0 ? "No drop logged yet since the last charge."
+      result.Headline = "Time left: after more use";
+      result.Detail = drop <= 0 ? "No drop logged yet since the last charge."
         : "Only " + drop + "% drop logged so far; the estimate needs a little more history.";
-      return of;
+      return result;
     }
     // For example, a drop from 80 to 60 over 10 hours gives 48% a day and 30 hours left at a
     // linear rate.
     double perDay = (drop / hours) * 24.0;
-    of.PerDay = perDay;
+    result.PerDay = perDay;
     double left = levelNow.Value / (drop / hours);
-    of.HoursLeft = left;
+    result.HoursLeft = left;
     string span = Txt.Span(left);
-    of.Headline = levelNow.Value <= 0 ? "Empty"
+    result.Headline = levelNow.Value <= 0 ? "Empty"
       : span == null ? "Time left unknown" : char.ToUpperInvariant(span[0]) + span.Substring(1) + " left";
-    of.Detail = "Drains about " + PerDayText(perDay) + " at your recent use";
-    return of;
+    result.Detail = "Drains about " + PerDayText(perDay) + " at your recent use";
+    return result;
   }
 
   /// <summary>Shows rates of 48% a day or more as an hourly rate.</summary>

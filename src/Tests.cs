@@ -210,9 +210,9 @@ namespace LanmeLio.BtBattery
             s1.Warn = 25; s1.Critical = 15; s1.QuietOn = true;
             // The name holds a comma and quotes to test escaping in the JSON round trip.
             s1.For(k).Name = "Travel, \"Mouse\""; s1.For(k).Critical = 5; s1.For(k).CritFired = true;
-            AppSettings s4 = AppSettings.FromJson(s1.ToJson());
-            t.Check(s4.Warn == 25 && s4.Critical == 15 && s4.QuietOn && s4.Salt == s1.Salt, "settings JSON round trip (globals)");
-            t.Check(s4.Find(k) != null && s4.Find(k).Name == "Travel, \"Mouse\"" && s4.CriticalFor(k) == 5 && s4.Find(k).CritFired, "settings JSON round trip (per device)");
+            AppSettings reloaded = AppSettings.FromJson(s1.ToJson());
+            t.Check(reloaded.Warn == 25 && reloaded.Critical == 15 && reloaded.QuietOn && reloaded.Salt == s1.Salt, "settings JSON round trip (globals)");
+            t.Check(reloaded.Find(k) != null && reloaded.Find(k).Name == "Travel, \"Mouse\"" && reloaded.CriticalFor(k) == 5 && reloaded.Find(k).CritFired, "settings JSON round trip (per device)");
             t.Check(!s1.ToJson().Contains("a1b2c3d4e5f6"), "settings never contain the container id");
 
             // AlertEngine against synthetic devices.
@@ -252,22 +252,22 @@ namespace LanmeLio.BtBattery
             t.Check(Feed(eng3, Dev("h", 100, true), t0.AddHours(4)).Count == 0, "100% again: no repeat");
 
             // Per-device thresholds, alerts off, quiet hours, posture.
-            AppSettings s2x = new AppSettings();
-            s2x.For("x").Alerts = false;
-            t.Check(Feed(new AlertEngine(s2x), Dev("x", 5, true), t0).Count == 0,
+            AppSettings noAlerts = new AppSettings();
+            noAlerts.For("x").Alerts = false;
+            t.Check(Feed(new AlertEngine(noAlerts), Dev("x", 5, true), t0).Count == 0,
                 "alerts off for a device: none");
-            AppSettings s3x = new AppSettings();
-            s3x.For("p").Warn = 40;
-            List<Alert> pt = Feed(new AlertEngine(s3x), Dev("p", 35, true), t0);
+            AppSettings ownLevel = new AppSettings();
+            ownLevel.For("p").Warn = 40;
+            List<Alert> pt = Feed(new AlertEngine(ownLevel), Dev("p", 35, true), t0);
             t.Check(pt.Count == 1 && pt[0].Type == AlertKind.Low, "per-device level 40%: 35% alerts");
 
             // Quiet hours are in minutes since midnight: 22*60 = 1320 to 7*60 = 420. From later
             // than To means the span wraps past midnight.
-            AppSettings s4x = new AppSettings { QuietOn = true, QuietFrom = 22 * 60, QuietTo = 7 * 60 };
-            AlertEngine eng4 = new AlertEngine(s4x);
+            AppSettings quietHours = new AppSettings { QuietOn = true, QuietFrom = 22 * 60, QuietTo = 7 * 60 };
+            AlertEngine eng4 = new AlertEngine(quietHours);
             DateTime night = new DateTime(2026, 11, 25, 23, 0, 0);
             // 23:00 is inside quiet hours; 23:00 + 9 h = 08:00 is outside.
-            t.Check(s4x.InQuietHours(night) && !s4x.InQuietHours(night.AddHours(9)), "quiet hours 22:00–07:00 wrap midnight");
+            t.Check(quietHours.InQuietHours(night) && !quietHours.InQuietHours(night.AddHours(9)), "quiet hours 22:00–07:00 wrap midnight");
             t.Check(Feed(eng4, Dev("q", 15, true), night).Count == 0 && eng4.Held.Count == 1, "15% at 23:00 in quiet hours: held");
             // 23:00 + 8.1 h = 07:06, just after quiet hours end. The held alert is then delivered
             // at the new 14%.
@@ -275,7 +275,7 @@ namespace LanmeLio.BtBattery
             t.Check(morning.Count == 1 && morning[0].Type == AlertKind.Low, "07:06: the held alert is delivered");
 
             // A device that charged back up during the night drops its own held alert.
-            AlertEngine engQ = new AlertEngine(s4x);
+            AlertEngine engQ = new AlertEngine(quietHours);
             Feed(engQ, Dev("r", 8, true), night);
             // The device recovered to 70% before quiet hours ended. Its held alert must be
             // discarded, not delivered late.
@@ -331,8 +331,8 @@ namespace LanmeLio.BtBattery
             BtDevice mouseDemo = demo.Devices.First(d => d.Key == "demo-mouse");
             // The level is passed as 9% regardless of the demo mouse's own level. The check tests
             // a low reading against the demo history.
-            Estimate dest = Estimate.For(demo.History.For(mouseDemo.Key, t0.AddDays(-7)), 9, true, t0);
-            t.Check(dest.HoursLeft.HasValue && dest.HoursLeft.Value > 24 && dest.HoursLeft.Value < 24 * 30,
+            Estimate mouseEstimate = Estimate.For(demo.History.For(mouseDemo.Key, t0.AddDays(-7)), 9, true, t0);
+            t.Check(mouseEstimate.HoursLeft.HasValue && mouseEstimate.HoursLeft.Value > 24 && mouseEstimate.HoursLeft.Value < 24 * 30,
                 "demo mouse 9%: time left between 1 and 30 days");
             t.Check(demo.Devices.Count == 6 && demo.Devices.Count(d => d.Level.HasValue) == 5,
                 "demo: 6 devices, 5 with a level");
@@ -655,13 +655,13 @@ namespace LanmeLio.BtBattery
             // and the last known level is kept, not live.
             foreach (string id in pnp.AllDeviceIds()) pnp.Set(id, CfgMgr.IsPresent, false);
             ScanResult off = mon.Read(true);
-            var moffP = off.Devices.FirstOrDefault(d => d.Name == "WH-Studio 700");
+            var headphonesOff = off.Devices.FirstOrDefault(d => d.Name == "WH-Studio 700");
             // Passes when the adapter is reported missing, or when devices are still listed. A
             // scan that loses both fails.
             t.Check(!off.AdapterFound || off.Devices.Count > 0, "adapter off: devices still listed");
             // 60, not 70, because the hands-free level was changed above. The level must also be
             // flagged as not live, so alerts ignore it.
-            t.Check(moffP != null && !moffP.Present && moffP.Connected == false && moffP.Level == 60 && moffP.LevelIsLive == false,
+            t.Check(headphonesOff != null && !headphonesOff.Present && headphonesOff.Connected == false && headphonesOff.Level == 60 && headphonesOff.LevelIsLive == false,
                 "adapter off: not connected, last known level kept, no alerts from it");
         }
 

@@ -515,11 +515,11 @@ namespace LanmeLio.BtBattery
             FileNotFoundException fnf = ex as FileNotFoundException;
             // A type or assembly that can't be loaded on the first WinRT call, or
             // 0x80040154 REGDB_E_CLASSNOTREG: Windows is too old for it.
-            bool moniker = (fnf != null && !string.IsNullOrEmpty(fnf.FileName)) || ex is System.IO.FileLoadException || ex is System.BadImageFormatException
+            bool loadFailure = (fnf != null && !string.IsNullOrEmpty(fnf.FileName)) || ex is System.IO.FileLoadException || ex is System.BadImageFormatException
                            || ex is MissingMethodException || ex is EntryPointNotFoundException || ex is PlatformNotSupportedException;
             // Only these load, binding and class-not-registered failures disable WinRT. Other
             // exceptions just update Note, and the next call tries again.
-            bool incompatible = (ex is TypeLoadException) || moniker
+            bool incompatible = (ex is TypeLoadException) || loadFailure
                 || (ex is COMException && ((COMException)ex).ErrorCode == unchecked((int)0x80040154));
             if (incompatible)
             {

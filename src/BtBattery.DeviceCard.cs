@@ -56,7 +56,7 @@ namespace LanmeLio.BtBattery
         public DeviceCard(Theme t) : base(t)
         {
             Span = 4;
-            historyButton = Link(t, "7-day history", "\uE9D2");
+            historyButton = Link(t, "7-day history", Glyphs.Chart);
             // Clicks before Bind, or with no handler, are ignored.
             historyButton.Click += (_, _) => { if (HistoryClicked != null && dev != null) HistoryClicked(dev.Key); };
             alertsButton = Link(t, "Alerts", "\uEA8F");
@@ -64,7 +64,7 @@ namespace LanmeLio.BtBattery
             pinButton = Link(t, string.Empty, "\uE718");
             pinButton.Click += (_, _) => { if (PinClicked != null && dev != null) PinClicked(dev.Key); };
             resetButton = Link(t, "Use the default levels", null);
-            spareButton = new FlatButton(t, "Spare batteries", ButtonKind.Secondary, "\uE7BF");
+            spareButton = new FlatButton(t, "Spare batteries", ButtonKind.Secondary, Glyphs.Cart);
             spareButton.Compact = true;
             spareButton.AccessibleName = "Spare batteries for this device on lanmelio.com";
             // The type is worked out at click time from the device bound now, not the one bound
@@ -76,8 +76,8 @@ namespace LanmeLio.BtBattery
 
             alertsOn = new ToggleSwitch(t, "Alerts for this device");
             fullOn = new ToggleSwitch(t, "Fully charged alert");
-            warn = new Stepper(t, "Low battery alert level", 5, 60, 5, 20, false, v => v + "%", "60%");
-            crit = new Stepper(t, "Critical alert level", 5, 60, 5, 10, false, v => v + "%", "60%");
+            warn = new Stepper(t, "Low battery alert level", AppSettings.MinLevel, 60, 5, 20, false, v => v + "%", "60%");
+            crit = new Stepper(t, "Critical alert level", AppSettings.MinLevel, 60, 5, 10, false, v => v + "%", "60%");
             // A non-null dev means Bind has run, and Bind sets settings in the same step, so the
             // null-forgiving use holds.
             alertsOn.Toggled += (_, _) => { if (!suppress && dev != null) { settings!.For(dev.Key).Alerts = alertsOn.On; EnableEditor(); Changed(); } };
@@ -432,7 +432,7 @@ namespace LanmeLio.BtBattery
                 var colour = Palette.Of(tone == Tone.Neutral ? Tone.Info : tone);
                 // A stale sparkline is blended 35% toward white.
                 if (stale) colour = Palette.Blend(colour, Color.White, 0.35);
-                Look.Spark(g, T, area, spark, now.AddDays(-7), now, colour,
+                Look.Spark(g, T, area, spark, now.AddDays(-HistoryStore.ShowDays), now, colour,
                     dev.LevelIsLive, warnAt);
             }
 

@@ -177,7 +177,7 @@ namespace LanmeLio.BtBattery
             // Floored at 10, so a narrow card never yields an empty or negative plot.
             plot = new Rectangle(Pad + ax, top + T.S(6), Math.Max(10, Width - Pad * 2 - ax), Math.Max(10, plotH - ay - T.S(6)));
 
-            DateTime from = now.AddDays(-7);
+            DateTime from = now.AddDays(-HistoryStore.ShowDays);
             double span = (now - from).TotalSeconds;
             // Times outside the seven-day window are pinned to its edges.
             Func<DateTime, float> px = d => plot.Left + (float)(Math.Max(0, Math.Min(span, (d - from).TotalSeconds)) / span * plot.Width);

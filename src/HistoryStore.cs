@@ -35,8 +35,8 @@ internal sealed class HistoryStore {
   void Load(DateTime now) {
     try {
       if (!Directory.Exists(dir)) return;
-      // Days -8 through today, the same reach as Prune's in-memory window of ShowDays + 1 days.
-      for (int d = 8; d >= 0; d--) {
+      // ShowDays + 1 days back through today, the same reach as Prune's in-memory window.
+      for (int d = ShowDays + 1; d >= 0; d--) {
         string path = FileFor(now.Date.AddDays(-d));
         if (!File.Exists(path)) continue;
         foreach (string line in File.ReadAllLines(path, Encoding.UTF8)) {

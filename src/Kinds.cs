@@ -123,7 +123,7 @@ namespace LanmeLio.BtBattery
                 case DeviceKind.Earbuds: return "\uE7F6";
                 case DeviceKind.Headset: return "\uE95B";
                 case DeviceKind.Speaker: return "\uE7F5";
-                case DeviceKind.Mouse: return "\uE962";
+                case DeviceKind.Mouse: return Glyphs.Mouse;
                 case DeviceKind.Keyboard: return Glyphs.Keyboard;
                 case DeviceKind.Controller: return "\uE7FC";
                 case DeviceKind.Pen: return "\uE70F";

@@ -19,7 +19,7 @@ namespace LanmeLio.BtBattery
         public LaptopCard(LanmeLio.Kit.Theme t) : base(t)
         {
             Span = 4;
-            analyzer = new LanmeLio.Kit.FlatButton(t, "Check its health in Battery Analyzer", LanmeLio.Kit.ButtonKind.Link, "\uE774");
+            analyzer = new LanmeLio.Kit.FlatButton(t, "Check its health in Battery Analyzer", LanmeLio.Kit.ButtonKind.Link, Glyphs.Globe);
             analyzer.Compact = true;
             analyzer.Click += delegate { if (AnalyzerClicked != null) AnalyzerClicked(); };
             AddButton(analyzer);
@@ -88,7 +88,7 @@ namespace LanmeLio.BtBattery
             Tone tone = !battery.HasBattery ? Tone.Neutral
                 : battery.Percent.Value <= 20 && !battery.OnAc ? Tone.Warn
                 : battery.Charging || battery.OnAc ? Tone.Good : Tone.Info;
-            Look.Icon(g, T, new RectangleF(Pad, Pad, T.F(40), T.F(40)), "\uE7F8",
+            Look.Icon(g, T, new RectangleF(Pad, Pad, T.F(40), T.F(40)), Glyphs.Computer,
                 battery.HasBattery ? Tone.Info : Tone.Neutral);
 
             int tx = Pad + T.S(52);

@@ -53,10 +53,10 @@ namespace LanmeLio.BtBattery {
             MinimumWindowSize = new Size(820, 600);
             PrivacyText = "Reads the name, type, connection state and battery level of your paired Bluetooth devices from Windows. Bluetooth addresses and serial numbers are never shown or stored: devices are kept under a one-way key. The battery history stays on this PC for 30 days. Nothing is uploaded; links only open lanmelio.com in your browser.";
 
-            AddHeaderButton("Refresh", "\uE72C", ButtonKind.Secondary, "Check the devices again (F5)", RefreshNow);
-            demoButton = AddHeaderButton(demo ? "Exit demo" : "Demo", "\uE768", ButtonKind.Secondary,
+            AddHeaderButton("Refresh", Glyphs.Refresh, ButtonKind.Secondary, "Check the devices again (F5)", RefreshNow);
+            demoButton = AddHeaderButton(demo ? "Exit demo" : "Demo", Glyphs.Play, ButtonKind.Secondary,
                 "Show sample devices with a week of history", ToggleDemo);
-            AddHeaderButton("Export", "\uE896", ButtonKind.Secondary,
+            AddHeaderButton("Export", Glyphs.Download, ButtonKind.Secondary,
                 "Save the battery history (30 days) as a CSV file", Export);
             AddStandardButtons("/apps/bluetooth-battery-level");
 
@@ -233,7 +233,7 @@ namespace LanmeLio.BtBattery {
                     card.SpareClicked += OpenBatteries;
                     cards[device.Key] = card;
                 }
-                card.Bind(device, s, data.History.For(device.Key, now.AddDays(-7)), s.PinnedKey == device.Key, now);
+                card.Bind(device, s, data.History.For(device.Key, now.AddDays(-HistoryStore.ShowDays)), s.PinnedKey == device.Key, now);
                 list.Add(card);
             }
 
@@ -249,7 +249,7 @@ namespace LanmeLio.BtBattery {
                 // First cannot fail here: the line above guarantees selectedKey is among seen.
                 BtDevice sel = seen.First(delegate(BtDevice d) { return d.Key == selectedKey; });
                 historyCard.SetDevices(seen.Select(delegate(BtDevice d) { return new KeyValuePair<string, string>(d.Key, d.Name); }).ToList(), selectedKey);
-                historyCard.SetData(sel.Name, data.History.For(sel.Key, now.AddDays(-7)), s.WarnFor(sel.Key), s.CriticalFor(sel.Key),
+                historyCard.SetData(sel.Name, data.History.For(sel.Key, now.AddDays(-HistoryStore.ShowDays)), s.WarnFor(sel.Key), s.CriticalFor(sel.Key),
                     sel.LevelIsLive, Look.ToneOf(sel.Level, s.WarnFor(sel.Key), s.CriticalFor(sel.Key)), now);
             }
 
@@ -372,7 +372,7 @@ namespace LanmeLio.BtBattery {
                 list.Add(it);
             }
             Item b = Info("Not every device reports its battery", "Windows can show a level only when the device sends one over Bluetooth. Many speakers, older headsets and some earbuds report their battery only to the maker's phone app.");
-            b.WithAction("Bluetooth settings", "\uE713", Agent.OpenBluetoothSettings);
+            b.WithAction("Bluetooth settings", Glyphs.Settings, Agent.OpenBluetoothSettings);
             list.Add(b);
             list.Add(Info("Connect it and wait a minute", "Windows reads the level while the device is connected. Turn it on, connect it (play a sound on headphones) and give it a minute. A disconnected device keeps its last known level."));
             list.Add(Info("Keep the hands-free service on", "Headphones and earbuds send their level through the hands-free (call) profile. If \"Handsfree Telephony\" is turned off for the device in Control Panel › Devices and Printers › Properties › Services, the level stops showing."));
@@ -400,13 +400,13 @@ namespace LanmeLio.BtBattery {
         private Item Shop(string glyph, string title, string detail, string action, string type) {
             Item it = new Item(Tone.Info, title, detail);
             it.Glyph = glyph;
-            it.WithAction(action, "\uE7BF", delegate { OpenBatteries(type); });
+            it.WithAction(action, Glyphs.Cart, delegate { OpenBatteries(type); });
             return it;
         }
 
         private static Item Info(string title, string detail) {
             Item it = new Item(Tone.Info, title, detail);
-            it.Glyph = "\uE946";
+            it.Glyph = Glyphs.Info;
             return it;
         }
 

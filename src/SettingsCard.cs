@@ -42,8 +42,8 @@ namespace LanmeLio.BtBattery
             Title = "Settings";
             TitleNote = "for all devices";
             Span = 4;
-            warn = new Stepper(t, "Default low battery alert level", 5, 60, 5, 20, false, v => v + "%", "60%");
-            crit = new Stepper(t, "Default critical alert level", 5, 60, 5, 10, false, v => v + "%", "60%");
+            warn = new Stepper(t, "Default low battery alert level", AppSettings.MinLevel, 60, 5, 20, false, v => v + "%", "60%");
+            crit = new Stepper(t, "Default critical alert level", AppSettings.MinLevel, 60, 5, 10, false, v => v + "%", "60%");
             fullOn = new ToggleSwitch(t, "Fully charged alert");
             quietOn = new ToggleSwitch(t, "Quiet hours");
             // Minutes since midnight in half hours; one step past 23:30 wraps to 00:00.
@@ -88,7 +88,7 @@ namespace LanmeLio.BtBattery
 
             testButton = new FlatButton(t, "Send a test notification", ButtonKind.Secondary, "\uEA8F");
             testButton.Click += (_, _) => { if (TestClicked != null) TestClicked(); };
-            btButton = new FlatButton(t, "Bluetooth settings", ButtonKind.Secondary, "\uE702");
+            btButton = new FlatButton(t, "Bluetooth settings", ButtonKind.Secondary, Glyphs.Bluetooth);
             btButton.Click += (_, _) => { if (BluetoothSettingsClicked != null) BluetoothSettingsClicked(); };
             foreach (FlatButton b in new[] { testButton, btButton }) { b.Compact = true; AddButton(b); }
         }

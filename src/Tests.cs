@@ -322,7 +322,7 @@ namespace LanmeLio.BtBattery
             DataSet demo = DemoData.Create(t0);
             foreach (var d in demo.Devices)
             {
-                List<Sample> hist = demo.History.For(d.Key, t0.AddDays(-7));
+                List<Sample> hist = demo.History.For(d.Key, t0.AddDays(-HistoryStore.ShowDays));
                 Estimate e = Estimate.For(hist, d.Level, d.LevelIsLive, t0);
                 t.Note(d.Name + ": " + (d.Level == null ? "no level" : d.Level + "%") + ", " + hist.Count + " samples, " + e.Headline + (e.Detail != null ? " — " + e.Detail : ""));
             }
@@ -331,7 +331,7 @@ namespace LanmeLio.BtBattery
             BtDevice mouseDemo = demo.Devices.First(d => d.Key == "demo-mouse");
             // The level is passed as 9% regardless of the demo mouse's own level. The check tests
             // a low reading against the demo history.
-            Estimate mouseEstimate = Estimate.For(demo.History.For(mouseDemo.Key, t0.AddDays(-7)), 9, true, t0);
+            Estimate mouseEstimate = Estimate.For(demo.History.For(mouseDemo.Key, t0.AddDays(-HistoryStore.ShowDays)), 9, true, t0);
             t.Check(mouseEstimate.HoursLeft.HasValue && mouseEstimate.HoursLeft.Value > 24 && mouseEstimate.HoursLeft.Value < 24 * 30,
                 "demo mouse 9%: time left between 1 and 30 days");
             t.Check(demo.Devices.Count == 6 && demo.Devices.Count(d => d.Level.HasValue) == 5,

@@ -279,7 +279,7 @@ namespace LanmeLio.BtBattery
                 s.LastLevel = d.Level;
                 // Connected devices count as seen now. The others use the time they were last
                 // connected.
-                s.LastSeen = d.IsConnected ? (DateTime?)now : d.LastConnected;
+                s.LastSeen = d.IsConnected ? now : d.LastConnected;
             }
             // The mouse has already fired both alerts, so the low state has something to show.
             set.Settings.For(mouse.Key).CritFired = true;

@@ -10,9 +10,9 @@ namespace LanmeLio.BtBattery
 {
     /// <summary>The history card: pick a device and see how its battery moved over the
     /// last seven days. The buttons live on the card; everything else on it is painted.</summary>
-    internal sealed class HistoryCard : LanmeLio.Kit.CardBase
+    internal sealed class HistoryCard : CardBase
     {
-        private readonly List<LanmeLio.Kit.FlatButton> picks = new List<LanmeLio.Kit.FlatButton>();
+        private readonly List<FlatButton> picks = new List<FlatButton>();
         private readonly List<string> pickKeys = new List<string>();
         private List<Sample> samples = new List<Sample>();
         private string selected;
@@ -23,7 +23,7 @@ namespace LanmeLio.BtBattery
         private DateTime now = DateTime.Now;
         private Color color = Palette.Indigo;
 
-        public HistoryCard(LanmeLio.Kit.Theme t) : base(t)
+        public HistoryCard(Theme t) : base(t)
         {
             Title = "Battery history";
             TitleNote = "last 7 days";
@@ -47,7 +47,7 @@ namespace LanmeLio.BtBattery
                 picks.Clear(); pickKeys.Clear();
                 foreach (var kv in keysAndNames)
                 {
-                    var b = new LanmeLio.Kit.FlatButton(T, Txt.ShortName(kv.Value, 22), LanmeLio.Kit.ButtonKind.Secondary, null);
+                    var b = new FlatButton(T, Txt.ShortName(kv.Value, 22), ButtonKind.Secondary, null);
                     b.Compact = true;
                     string key = kv.Key;
                     b.Click += delegate { if (Picked != null) Picked(key); };
@@ -62,19 +62,19 @@ namespace LanmeLio.BtBattery
             selected = select;
             // A selected key not in the list leaves every button Secondary.
             for (int i = 0; i < picks.Count; i++)
-                picks[i].Kind = pickKeys[i] == selected ? LanmeLio.Kit.ButtonKind.Primary : LanmeLio.Kit.ButtonKind.Secondary;
+                picks[i].Kind = pickKeys[i] == selected ? ButtonKind.Primary : ButtonKind.Secondary;
             LayoutChildren();
             Invalidate();
         }
 
         public void SetData(string deviceName, IList<Sample> data, int warnLevel, int critLevel,
-                            bool isLive, LanmeLio.Kit.Tone tone, DateTime at)
+                            bool isLive, Tone tone, DateTime at)
         {
             name = deviceName;
             // Sorted by time. The step line and the charge count depend on this order.
             samples = data == null ? new List<Sample>() : data.OrderBy(s => s.Time).ToList();
             warn = warnLevel; crit = critLevel; live = isLive; now = at;
-            color = Palette.Of(tone == LanmeLio.Kit.Tone.Neutral ? LanmeLio.Kit.Tone.Info : tone);
+            color = Palette.Of(tone == Tone.Neutral ? Tone.Info : tone);
             summary = Summarize();
             Invalidate();
         }

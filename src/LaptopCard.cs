@@ -6,20 +6,20 @@ namespace LanmeLio.BtBattery
 {
     /// <summary>The card for this PC's own battery, shown only on a laptop. Its buttons
     /// belong to the card, not the window.</summary>
-    internal sealed class LaptopCard : LanmeLio.Kit.CardBase
+    internal sealed class LaptopCard : CardBase
     {
         /// <summary>
         /// An empty battery before Bind, so painting never reads null.
         /// </summary>
         private LaptopBattery battery = new LaptopBattery();
-        private readonly LanmeLio.Kit.FlatButton analyzer;
+        private readonly FlatButton analyzer;
 
         public event Action AnalyzerClicked;
 
-        public LaptopCard(LanmeLio.Kit.Theme t) : base(t)
+        public LaptopCard(Theme t) : base(t)
         {
             Span = 4;
-            analyzer = new LanmeLio.Kit.FlatButton(t, "Check its health in Battery Analyzer", LanmeLio.Kit.ButtonKind.Link, Glyphs.Globe);
+            analyzer = new FlatButton(t, "Check its health in Battery Analyzer", ButtonKind.Link, Glyphs.Globe);
             analyzer.Compact = true;
             analyzer.Click += delegate { if (AnalyzerClicked != null) AnalyzerClicked(); };
             AddButton(analyzer);

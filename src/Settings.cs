@@ -203,8 +203,7 @@ namespace LanmeLio.BtBattery
         {
             // The round trip runs through FromJson's clamping and repair, and times lose fractions
             // of a second. The copy is therefore the normalised form, not an exact clone.
-            var c = FromJson(ToJson());
-            return c;
+            return FromJson(ToJson());
         }
 
         public string ToJson()

@@ -470,8 +470,7 @@ namespace LanmeLio.BtBattery
             public bool? GetBool(int h, CfgMgr.DEVPROPKEY key) { return Get(h, key) is bool ? (bool)Get(h, key) : (bool?)null; }
             /// <summary>
             /// Only a boxed int is recognised as a number; a long or short value reads as null.
-            /// Numeric properties passed to Node must therefore be ints, as with the (int) casts on
-            /// class of device.
+            /// Numeric properties passed to Node must therefore be ints.
             /// </summary>
             public long? GetNumber(int h, CfgMgr.DEVPROPKEY key) { return Get(h, key) is int ? (int)Get(h, key) : (long?)null; }
             public DateTime? GetFileTime(int h, CfgMgr.DEVPROPKEY key) { return Get(h, key) is DateTime ? (DateTime)Get(h, key) : (DateTime?)null; }
@@ -498,7 +497,7 @@ namespace LanmeLio.BtBattery
             // hands-free node carries the same container and the level.
             pnp.Node(@"BTHENUM\DEV_A0B1C2D3E4F5\7&2&0&BLUETOOTHDEVICE_A0B1C2D3E4F5",
                 CfgMgr.ContainerId, container1, CfgMgr.FriendlyName, "WH-Studio 700",
-                CfgMgr.ClassOfDevice, (int)0x240404, CfgMgr.IsConnected, true, CfgMgr.Class, "Bluetooth");
+                CfgMgr.ClassOfDevice, 0x240404, CfgMgr.IsConnected, true, CfgMgr.Class, "Bluetooth");
             pnp.Node(@"BTHENUM\{0000111E-0000-1000-8000-00805F9B34FB}_VID&0001005D_PID&A001\7&3&0&A0B1C2D3E4F5_C00000000",
                 CfgMgr.ContainerId, container1, CfgMgr.Class, "Bluetooth", CfgMgr.BluetoothBattery, 70);
             pnp.Node(@"BTHHFENUM\BTHHFPAUDIO\8&4&0&97",
@@ -538,7 +537,7 @@ namespace LanmeLio.BtBattery
             DateTime lastConnected = DateTime.Now.AddHours(-5);
             pnp.Node(@"BTHENUM\DEV_E1E2E3E4E5E6\7&12&0&BLUETOOTHDEVICE_E1E2E3E4E5E6",
                 CfgMgr.ContainerId, container4, CfgMgr.FriendlyName, "Garden Box",
-                CfgMgr.ClassOfDevice, (int)0x240414, CfgMgr.IsConnected, false,
+                CfgMgr.ClassOfDevice, 0x240414, CfgMgr.IsConnected, false,
                 CfgMgr.LastConnectedTime, lastConnected);
 
             // An LE keyboard whose level is on the device node itself.
@@ -679,7 +678,7 @@ namespace LanmeLio.BtBattery
             pnp.Node(@"BTH\MS_BTHBRB\7&1A2B&0&1");
             pnp.Node(@"BTHENUM\DEV_A0B1C2D3E4F5\7&2&0&BLUETOOTHDEVICE_A0B1C2D3E4F5",
                 CfgMgr.ContainerId, audio, CfgMgr.FriendlyName, "Sim Headphones",
-                CfgMgr.ClassOfDevice, (int)0x240418, CfgMgr.IsConnected, true);
+                CfgMgr.ClassOfDevice, 0x240418, CfgMgr.IsConnected, true);
             pnp.Node(@"BTHENUM\{0000111E-0000-1000-8000-00805F9B34FB}_VID&0001005D_PID&A001\7&3&0&A0B1C2D3E4F5_C00000000",
                 CfgMgr.ContainerId, audio, CfgMgr.BluetoothBattery, 64);
 

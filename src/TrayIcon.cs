@@ -319,7 +319,7 @@ namespace LanmeLio.BtBattery
                 float em = size * (three ? 0.60f : 0.80f);
                 using (Font f = new Font("Segoe UI", em, FontStyle.Bold, GraphicsUnit.Pixel))
                 using (SolidBrush ink = new SolidBrush(Color.White))
-                using (System.Drawing.StringFormat sf = (System.Drawing.StringFormat)StringFormat.GenericTypographic.Clone())
+                using (StringFormat sf = (StringFormat)StringFormat.GenericTypographic.Clone())
                 {
                     // Grid fitting snaps small glyphs to pixels. From 24 px, plain anti-aliasing
                     // is used.

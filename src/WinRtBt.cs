@@ -130,7 +130,7 @@ namespace LanmeLio.BtBattery
                     }
                     // Compiling the method now loads the WinRT types it references, so a binding
                     // failure surfaces here instead of on the first real call.
-                    System.Runtime.CompilerServices.RuntimeHelpers.PrepareMethod(m.MethodHandle);
+                    RuntimeHelpers.PrepareMethod(m.MethodHandle);
                 }
                 catch (Exception ex)
                 {
@@ -321,7 +321,7 @@ namespace LanmeLio.BtBattery
                 note = "the device didn't answer in time";
                 return null;
             }
-            catch (System.UnauthorizedAccessException)
+            catch (UnauthorizedAccessException)
             {
                 note = "Windows didn't allow reading its battery service";
                 return null;
@@ -488,9 +488,8 @@ namespace LanmeLio.BtBattery
                     case AsyncStatus.Completed:
                         return op.GetResults();
                     case AsyncStatus.Error:
-                        Exception e = op.ErrorCode;
                         // ErrorCode can be null, so a generic exception is thrown in its place.
-                        throw e ?? new InvalidOperationException("The Bluetooth call failed.");
+                        throw op.ErrorCode ?? new InvalidOperationException("The Bluetooth call failed.");
                     default:
                         // Canceled, and any other status that isn't Completed or Error, ends up
                         // here.
@@ -515,7 +514,7 @@ namespace LanmeLio.BtBattery
             FileNotFoundException fnf = ex as FileNotFoundException;
             // A type or assembly that can't be loaded on the first WinRT call, or
             // 0x80040154 REGDB_E_CLASSNOTREG: Windows is too old for it.
-            bool loadFailure = (fnf != null && !string.IsNullOrEmpty(fnf.FileName)) || ex is System.IO.FileLoadException || ex is System.BadImageFormatException
+            bool loadFailure = (fnf != null && !string.IsNullOrEmpty(fnf.FileName)) || ex is FileLoadException || ex is BadImageFormatException
                            || ex is MissingMethodException || ex is EntryPointNotFoundException || ex is PlatformNotSupportedException;
             // Only these load, binding and class-not-registered failures disable WinRT. Other
             // exceptions just update Note, and the next call tries again.

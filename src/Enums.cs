@@ -1,7 +1,3 @@
-using System.Drawing;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
-
 namespace LanmeLio.BtBattery
 {
     /// <summary>Which battery alert is raised.</summary>
